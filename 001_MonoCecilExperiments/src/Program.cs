@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Mono.Cecil;
 using Mono.Cecil.Cil;
 
@@ -115,10 +116,15 @@ namespace MonoCecilExperiments
                     }
                 }
 
-                Console.WriteLine("Adding a new System.Int32 field");
-                var int32 = module.Import(typeof(int));
-                var resolved = referenceMeBase.Resolve();
-                resolved.Fields.Add(new FieldDefinition("InjectedInt32", FieldAttributes.Public, int32));
+                // A second field of the same name and signature would be invalid metadata, so a
+                // class that already declares it keeps its own.
+                if (!referenceMeBase.Fields.Any(field => field.Name == "InjectedInt32"))
+                {
+                    Console.WriteLine("Adding a new System.Int32 field");
+                    var int32 = module.Import(typeof(int));
+                    var resolved = referenceMeBase.Resolve();
+                    resolved.Fields.Add(new FieldDefinition("InjectedInt32", FieldAttributes.Public, int32));
+                }
             }
 
             // Saved under a new name, so RewriteMe.exe itself is unchanged.

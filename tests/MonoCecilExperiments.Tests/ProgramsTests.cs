@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using Mono.Cecil;
 using Xunit;
 
@@ -58,13 +57,11 @@ namespace MonoCecilExperiments.Tests
             Assert.Equal(0, exitCode);
             Assert.Contains("Rewritten.exe created.", output);
             Assert.True(File.Exists(injectMe));
-            using (var before = AssemblyDefinition.ReadAssembly(Path.Combine(RewriteMeFolder, "RewriteMe.exe")))
             using (var after = AssemblyDefinition.ReadAssembly(rewritten))
             {
                 var type = ReplaceMyBaseClass(after);
                 Assert.Equal("InjectMe.BaseClassReplaced", type.BaseType.FullName);
-                Assert.Equal(ReplaceMyBaseClass(before).Fields.Count(f => f.Name == "InjectedInt32") + 1,
-                    type.Fields.Count(f => f.Name == "InjectedInt32"));
+                Assert.Single(type.Fields, f => f.Name == "InjectedInt32" && f.FieldType.FullName == "System.Int32" && f.IsPublic);
             }
             var (rewrittenExitCode, rewrittenOutput) = RunMono(RewriteMeFolder, "Rewritten.exe");
             Assert.Equal(0, rewrittenExitCode);
