@@ -32,9 +32,6 @@ namespace MonoCecilExperiments.Tests
             return (process.ExitCode, output + error.Result);
         }
 
-        private static TypeDefinition ReplaceMyBaseClass(AssemblyDefinition assembly) =>
-            assembly.MainModule.GetType("RewriteMe.ReplaceMyBaseClass");
-
         [Fact]
         public void RewriteMePrintsItsBaseClassName()
         {
@@ -59,7 +56,7 @@ namespace MonoCecilExperiments.Tests
             Assert.True(File.Exists(injectMe));
             using (var after = AssemblyDefinition.ReadAssembly(rewritten))
             {
-                var type = ReplaceMyBaseClass(after);
+                var type = after.MainModule.GetType("RewriteMe.ReplaceMyBaseClass");
                 Assert.Equal("InjectMe.BaseClassReplaced", type.BaseType.FullName);
                 Assert.Single(type.Fields, f => f.Name == "InjectedInt32" && f.FieldType.FullName == "System.Int32" && f.IsPublic);
             }
