@@ -9,8 +9,8 @@ namespace MonoCecilExperiments.Tests
     // One class, so that xunit never runs these programs at the same time.
     public class ProgramsTests
     {
-        // The test's own output lies in <root>/MonoCecilExperiments.Tests/bin/Debug, beside the parts'.
-        private static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", ".."));
+        // The test's own output lies in <root>/tests/MonoCecilExperiments.Tests/bin/Debug.
+        private static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "..", "..", ".."));
         private static readonly string RewriteMeFolder = Path.Combine(Root, "RewriteMe", "bin", "Debug");
         private static readonly string Experiments = Path.Combine(Root, "MonoCecilExperiments", "bin", "Debug", "MonoCecilExperiments.exe");
 
