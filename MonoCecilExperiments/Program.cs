@@ -79,20 +79,20 @@ namespace MonoCecilExperiments
             {
                 Console.WriteLine("Module: {0}", module.FullyQualifiedName);
 
-                var referenceMeBase = FindTypeInAssembly(assembly, "RewriteMe.ReplaceMyBaseClass");
+                var replaceMyBaseClass = FindTypeInAssembly(assembly, "RewriteMe.ReplaceMyBaseClass");
                 var injectMeBase = FindTypeInAssembly(newAssembly, "InjectMe.BaseClassReplaced");
 
-                Console.WriteLine("Changing base class for {0} from {1} to {2}", referenceMeBase.FullName, referenceMeBase.BaseType.FullName, injectMeBase.FullName);
+                Console.WriteLine("Changing base class for {0} from {1} to {2}", replaceMyBaseClass.FullName, replaceMyBaseClass.BaseType.FullName, injectMeBase.FullName);
 
                 // Captured before BaseType is reassigned, since BaseType.FullName reports the new
                 // base after that. Calls are matched against this name.
-                var oldBaseName = referenceMeBase.BaseType.FullName;
+                var oldBaseName = replaceMyBaseClass.BaseType.FullName;
                 // The base type comes from another assembly, so it must be imported into this
                 // module. Importing adds the reference to InjectMe that the written executable
                 // needs.
-                referenceMeBase.BaseType = module.Import(injectMeBase.GetElementType());
+                replaceMyBaseClass.BaseType = module.Import(injectMeBase.GetElementType());
 
-                foreach (var method in referenceMeBase.Methods)
+                foreach (var method in replaceMyBaseClass.Methods)
                 {
                     var il = method.Body.GetILProcessor();
                     foreach (var instruction in il.Body.Instructions)
@@ -118,11 +118,11 @@ namespace MonoCecilExperiments
 
                 // A second field of the same name and signature would be invalid metadata, so a
                 // class that already declares it keeps its own.
-                if (!referenceMeBase.Fields.Any(field => field.Name == "InjectedInt32"))
+                if (!replaceMyBaseClass.Fields.Any(field => field.Name == "InjectedInt32"))
                 {
                     Console.WriteLine("Adding a new System.Int32 field");
                     var int32 = module.Import(typeof(int));
-                    var resolved = referenceMeBase.Resolve();
+                    var resolved = replaceMyBaseClass.Resolve();
                     resolved.Fields.Add(new FieldDefinition("InjectedInt32", FieldAttributes.Public, int32));
                 }
             }
